@@ -101,7 +101,7 @@ namespace JabberClient
         {
 			if(msg.Type == agsXMPP.protocol.client.MessageType.error)
 			{
-				UpdateChatText(DateTime.Now, ChatMessageTypes.Incoming, null, "User appears to be offline.  Your message was not received.");
+				UpdateChatText(DateTime.Now, ChatMessageTypes.System, null, "User appears to be offline.  Your message was not received.");
 			}
 			else
 			{

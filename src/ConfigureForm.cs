@@ -29,6 +29,8 @@ namespace JabberClient
         private System.Windows.Forms.Label lblServer;
         private System.Windows.Forms.Label lblDomain;
         private System.Windows.Forms.Label passwordLabel;
+        private System.Windows.Forms.MainMenu mainMenu;
+        private System.Windows.Forms.MenuItem exitMenu;
 
         public ConfigureForm(JabberClient.ConnectionManager manager)
         {
@@ -200,6 +202,8 @@ namespace JabberClient
             this.txtServer = new System.Windows.Forms.TextBox();
             this.btnSaveSettings = new System.Windows.Forms.Button();
             this.btnCancel = new System.Windows.Forms.Button();
+            this.mainMenu = new System.Windows.Forms.MainMenu();
+            this.exitMenu = new System.Windows.Forms.MenuItem();
             this.grpAdminPasswd.SuspendLayout();
             this.grpControls.SuspendLayout();
             this.SuspendLayout();
@@ -322,6 +326,7 @@ namespace JabberClient
             this.txtDomain.Name = "txtDomain";
             this.txtDomain.Size = new System.Drawing.Size(121, 22);
             this.txtDomain.TabIndex = 4;
+            this.txtDomain.TextChanged += new System.EventHandler(this.DomainTextBoxChanged);
             // 
             // lblServer
             // 
@@ -365,9 +370,19 @@ namespace JabberClient
             this.btnCancel.Text = "Cancel";
             this.btnCancel.Click += new System.EventHandler(this.BtnCancelClick);
             // 
+            // mainMenu
+            // 
+            this.mainMenu.MenuItems.Add(this.exitMenu);
+            // 
+            // exitMenu
+            // 
+            this.exitMenu.Text = "Exit";
+            this.exitMenu.Click += new System.EventHandler(this.Exit);
+            // 
             // ConfigureForm
             // 
             this.ClientSize = new System.Drawing.Size(235, 306);
+            this.Menu = this.mainMenu;
             this.Controls.Add(this.btnCancel);
             this.Controls.Add(this.btnSaveSettings);
             this.Controls.Add(this.grpControls);

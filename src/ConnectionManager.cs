@@ -68,7 +68,7 @@ namespace JabberClient
 			//integer config items
 			try
 			{
-				Port = int.Parse((string)RegConfig.Retrieve("port"));
+				Port = (int)RegConfig.Retrieve("port");
 			}
 			catch
 			{

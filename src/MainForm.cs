@@ -450,7 +450,8 @@ namespace JabberClient
 			this.Text = "JabberClient";
 			this.KeyPreview = true;
             this.Icon = ((System.Drawing.Icon)(this.mainFormResources.GetObject("notifyIcon")));
-			this.FormBorderStyle = FormBorderStyle.SizableToolWindow;
+			// Mono draws no MainMenu on a tool window, so the window is Sizable for its menus to show.
+			this.FormBorderStyle = FormBorderStyle.Sizable;
 			this.MaximizeBox = false;
 			this.Resize += new System.EventHandler(this.FormResize);
 			this.Closing += new System.ComponentModel.CancelEventHandler(this.FormClose);
