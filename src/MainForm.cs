@@ -285,6 +285,8 @@ namespace JabberClient
                 connManager.Connection.Close();
             }
 
+			// Mono's Application.Exit raises Closing too, which FormClose would cancel.
+			this.Closing -= new System.ComponentModel.CancelEventHandler(this.FormClose);
 			Application.Exit();
 		}
 
