@@ -18,7 +18,7 @@ namespace Tomaj
 
 		public PictureButton()
 		{
-			SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+			SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint, true);
 		}
 
 		public Image ImageUp
