@@ -77,29 +77,29 @@ namespace JabberClient.Tests
 			MakeBuddies(user, buddy);
 			using (Peer seer = new Peer(buddy))
 			{
-				MainForm form = null;
-				System.Threading.Thread ui = new System.Threading.Thread(delegate()
-				{
-					MainForm started = StartMainForm(user).Form;
-					Application.Idle += delegate { form = started; };
-					Application.Run(started);
-				});
-				ui.IsBackground = true;
-				ui.Start();
+				MainForm form = StartMainForm(user).Form;
 				seer.WaitForShow(user, agsXMPP.protocol.client.ShowType.NONE);
-				WaitFor(() => form != null, "the main window");
-				Action<string> call = delegate(string handler) { form.Invoke(new MethodInvoker(delegate { Call(form, handler, form, EventArgs.Empty); })); };
-
-				call("NotifyIconClick");
+				Call(form, "NotifyIconClick", form, EventArgs.Empty);
 				Assert.False(form.Visible);
-				call("NotifyIconClick");
+				Call(form, "NotifyIconClick", form, EventArgs.Empty);
 				Assert.True(form.Visible);
-				form.Invoke(new MethodInvoker(form.Close));
+				form.Close();
 				Assert.False(form.Visible);
 				Assert.False(form.IsDisposed);
 
-				form.Invoke(new MethodInvoker(delegate { ((ContextMenu)Get(form, "notifyMenu")).MenuItems[0].PerformClick(); }));
-				Assert.True(ui.Join(10000), "the program did not quit");
+				// The tray menu's Exit ends the message loop that Program runs; the guard ends a loop that goes on.
+				bool quit = true;
+				Timer exit = new Timer(), guard = new Timer();
+				exit.Tick += delegate { exit.Dispose(); ((ContextMenu)Get(form, "notifyMenu")).MenuItems[0].PerformClick(); };
+				guard.Tick += delegate { quit = false; form.Dispose(); };
+				exit.Interval = 100;
+				guard.Interval = 10000;
+				exit.Start();
+				guard.Start();
+				Application.Run(form);
+				guard.Dispose();
+				Assert.True(quit, "the program did not quit");
+				Assert.True(form.IsDisposed);
 				seer.WaitForPresence(user, agsXMPP.protocol.client.PresenceType.unavailable);
 			}
 		}
