@@ -381,8 +381,8 @@ namespace JabberClient
             // 
             // ConfigureForm
             // 
-            this.Menu = this.mainMenu;
             this.ClientSize = new System.Drawing.Size(235, 306);
+            this.Menu = this.mainMenu;
             this.Controls.Add(this.btnCancel);
             this.Controls.Add(this.btnSaveSettings);
             this.Controls.Add(this.grpControls);
