@@ -101,12 +101,16 @@ namespace JabberClient
 			if(Width < 1 || Height < 1)
 				return;
 
-			//create appropriate height and width and create the graphics instance
+			//create appropriate height and width and create the graphics instance, releasing the previous image
+			if(rasterizedData != null)
+				rasterizedData.Dispose();
 			rasterizedData	= new Bitmap(Width, Height);			
 			Graphics g = Graphics.FromImage(rasterizedData);			
 			
 			//set the background color
-			g.FillRegion(new SolidBrush(JabberColors.ChatTextBackground), new Region(new Rectangle(0,0,Width, Height)));
+			using(SolidBrush backBrush = new SolidBrush(JabberColors.ChatTextBackground))
+			using(Region backRegion = new Region(new Rectangle(0,0,Width, Height)))
+				g.FillRegion(backBrush, backRegion);
 			
 			SizeF tmpSize;			
 			Rectangle tmpRect;
@@ -159,8 +163,11 @@ namespace JabberClient
 				tmpX += (int)tmpSize.Width;
 			}
 
-			//draw the message, resizing the control when moving to a new line
-			Height = (int)Math.Round(DrawMultiline(g, message, Font, tmpBrush, tmpX, tmpY));
+			//draw the message, and release the drawing objects before resizing the control to the lines drawn
+			float messageHeight = DrawMultiline(g, message, Font, tmpBrush, tmpX, tmpY);
+			tmpBrush.Dispose();
+			g.Dispose();
+			Height = (int)Math.Round(messageHeight);
 		}
 		
 		/// <summary>
@@ -210,6 +217,7 @@ namespace JabberClient
 
 				ypos += maxFontHeight;
 			}	
+			brush.Dispose();
 
 			return ypos - tmpY;
 		}

@@ -147,12 +147,14 @@ namespace JabberClient
         }
 
         /// <summary>
-        /// Unlike SetConnInfo, this writes every field with no emptiness check and also saves
-        /// Domain. A non-numeric port makes int.Parse throw inside Invoke, and then Close is not
-        /// reached.
+        /// Checks the fields with SetConnInfo first, which leaves the dialog open and the manager
+        /// untouched when one is empty or the port doesn't parse; then writes every field and also
+        /// saves Domain.
         /// </summary>
         private void BtnSaveSettingsClick(object sender, System.EventArgs e)
         {
+            if (!SetConnInfo())
+                return;
             this.Invoke(new System.Threading.ThreadStart(delegate()
             {
                 // DialogResult is set first so that OnConfigureMenuClick sees OK and rebuilds the
@@ -389,6 +391,9 @@ namespace JabberClient
             this.Controls.Add(this.grpAdminPasswd);
             this.Name = "ConfigureForm";
             this.Text = "Login";
+            this.grpAdminPasswd.ResumeLayout(false);
+            this.grpControls.ResumeLayout(false);
+            this.ResumeLayout(false);
 
         }
         #endregion

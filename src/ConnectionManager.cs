@@ -3,6 +3,8 @@ using agsXMPP;
 using System.Windows.Forms;
 using agsXMPP.protocol.client;
 using ADS;
+using System.Security.Cryptography;
+using System.Text;
 
 
 namespace JabberClient
@@ -159,14 +161,15 @@ namespace JabberClient
 			try
 			{
 				object config = RegConfig.Retrieve("adminpassword");
-				if(config == null)
+				// A number is the old runtime-dependent hash, which could only be the default's.
+				if(!(config is string))
 				{
 					MessageBox.Show("The default password (jabberpass) has been set");
-					RegConfig.Save("adminpassword", @"jabberpass".GetHashCode());
-					config = @"jabberpass".GetHashCode();
+					RegConfig.Save("adminpassword", HashPassword(@"jabberpass"));
+					config = HashPassword(@"jabberpass");
 				}
 
-				if(password.GetHashCode() == (int)config)
+				if(HashPassword(password) == (string)config)
 				{
 					return true;
 				}
@@ -179,6 +182,17 @@ namespace JabberClient
 			{
 				MessageBox.Show("Error checking admin password:\n" + e.ToString());
 				return false;
+			}
+		}
+
+		/// <summary>
+		/// The SHA-256 hash of the password, in Base64, as the admin password is stored
+		/// </summary>
+		private static string HashPassword(string password)
+		{
+			using(SHA256 sha = SHA256.Create())
+			{
+				return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(password)));
 			}
 		}
 

@@ -98,7 +98,7 @@ namespace JabberClient
 		{
 			// Places the window at the bottom-right of the working area, above any taskbar.
 			this.Top = (int) System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Bottom - this.Height;
-			this.Left = (int) System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Width - this.Width;
+			this.Left = (int) System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Right - this.Width;
 		}
         #endregion
 
@@ -129,15 +129,17 @@ namespace JabberClient
 			{
 				loginMenu.Text = "Connecting...";
 				loginMenu.Enabled = false;
-				// A new handler is added on every login attempt. OnLoginCallback removes one only
-				// when it is called off the UI thread.
+				// The handler of an earlier attempt that never logged in is removed first, so that
+				// only one is attached.
+				connManager.Connection.OnLogin -= new ObjectHandler(this.OnLoginCallback);
 				connManager.Connection.OnLogin += new ObjectHandler(this.OnLoginCallback);
 				connManager.Login();
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
 				loginMenu.Enabled = true;
 				loginMenu.Text = "Log In";
+				MessageBox.Show("Unable to connect to Jabber server:\n" + ex.ToString());
 			}
 		}
 
@@ -338,7 +340,7 @@ namespace JabberClient
 						buddySearchString = buddySearchString.Substring(0, buddySearchString.Length-1);
 					}
 				}
-				else if (e.KeyValue >= 48 && e.KeyValue <= 122)
+				else if (e.KeyValue >= 48 && e.KeyValue <= 90)
 				{
 					buddySearchString += (char) e.KeyValue;
 				}

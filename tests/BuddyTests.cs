@@ -145,6 +145,12 @@ namespace JabberClient.Tests
 				Call(reply, "OnCopyButtonClick", reply, EventArgs.Empty);
 				Assert.Equal("hi " + user, Clipboard.GetText());
 
+				// A new width draws the message again and releases the image drawn before.
+				System.Drawing.Bitmap drawn = (System.Drawing.Bitmap)Get(reply, "rasterizedData");
+				window.Width += 40;
+				Assert.NotSame(drawn, Get(reply, "rasterizedData"));
+				Assert.Throws<ArgumentException>(() => drawn.Width);
+
 				Call(window, "OnKeyDown", new KeyEventArgs(Keys.Escape));
 				peer.WaitForMessage(m => m.HasTag("gone", false), "gone");
 				Assert.False(window.Visible);

@@ -31,6 +31,12 @@ namespace JabberClient.Tests
 					Assert.Equal("localhost", Find(form, "txtServer").Text);
 					Find(form, "txtUsername").Text = user;
 					Find(form, "passwordTextBox").Text = "pw" + user;
+					// A port that isn't a number is refused with a box, and nothing is stored.
+					Find(form, "txtPort").Text = "port";
+					((Button)save).PerformClick();
+					Assert.Contains("Invalid Port (Input string was not in a correct format.)", Boxes);
+					Assert.True(form.Visible);
+					Assert.Null(new ADS.RegConfig(@"SOFTWARE\JabberClient", true).Retrieve("username"));
 					Find(form, "txtPort").Text = "5222";
 					((Button)save).PerformClick();
 				});

@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using agsXMPP;
@@ -62,7 +64,7 @@ namespace JabberClient.Tests
 			if (user != null)
 			{
 				ADS.RegConfig config = new ADS.RegConfig(@"SOFTWARE\JabberClient", true);
-				config.Save("adminpassword", "jabberpass".GetHashCode());
+				config.Save("adminpassword", Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("jabberpass"))));
 				config.Save("username", user);
 				config.Save("password", password);
 				config.Save("domain", "localhost");
