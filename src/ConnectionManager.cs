@@ -165,8 +165,8 @@ namespace JabberClient
 				if(!(config is string))
 				{
 					MessageBox.Show("The default password (jabberpass) has been set");
-					RegConfig.Save("adminpassword", HashPassword(@"jabberpass"));
 					config = HashPassword(@"jabberpass");
+					RegConfig.Save("adminpassword", config);
 				}
 
 				if(HashPassword(password) == (string)config)
