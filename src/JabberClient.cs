@@ -53,7 +53,7 @@ namespace JabberClient
 			
 			// in order to force a roster query, you have to logout and relogin
 			if (connManager.Connection.Authenticated)
-			    ((XmppConnection) connManager.Connection).Close();
+			    connManager.Connection.Close();
             // Gives the close time to finish before logging in again; the new login is what makes
             // the server send the roster and fire AddRosterItem for each entry.
             Thread.Sleep(500);
@@ -106,14 +106,12 @@ namespace JabberClient
 		void AcceptSubscription(object sender, Presence pres)
 		{
 		    // only subscribe requests are handled
-		    ThreadStart temp = null;
-		    
 		    // if the partner is attempting to subscribe
 		    if(pres.Type == PresenceType.subscribe)
 		    {
 		        // Only subscribe presences go to the UI thread; every other presence type is
 		        // ignored here.
-		        this.Invoke(temp = (new ThreadStart(
+		        this.Invoke(new ThreadStart(
 		            delegate
 		            {
 						// open a form that asks the user whether or not to accept the request
@@ -126,7 +124,7 @@ namespace JabberClient
 				        if(pendingBuddies.Items.Contains(pres.From.User))
 				            pendingBuddies.Items.Remove(pres.From.User);
 				    }
-				)));
+				));
 		        }
 		}
 			
@@ -151,7 +149,7 @@ namespace JabberClient
 		            // BuddylistSelectionChanged keeps in step with the selection.
 		            string user = buddylist.SelectedItem.ToString();
 					// convert username to a jabber id
-    				Jid id = new Jid(user, ((XmppConnection) connManager.Connection).Server, "");
+    				Jid id = new Jid(user, connManager.Connection.Server, "");
 					// remove roster item
 				    connManager.Connection.RosterManager.RemoveRosterItem(id);
 					//remove presence item
@@ -176,7 +174,7 @@ namespace JabberClient
 		void AddBuddyButtonClick(object sender, EventArgs e)
 		{
 			// convert username to jabber id
-		    Jid id = new Jid(newBuddyTextBox.Text, ((XmppConnection) connManager.Connection).Server, "");
+		    Jid id = new Jid(newBuddyTextBox.Text, connManager.Connection.Server, "");
 			
 			// make sure you don't add them twice
 			// this does NOT check the pending buddy list
@@ -206,7 +204,7 @@ namespace JabberClient
 		    connManager.Connection.OnPresence -= new agsXMPP.protocol.client.PresenceHandler(AcceptSubscription);
 			
 			// close the connection
-            ((XmppConnection) connManager.Connection).Close();
+            connManager.Connection.Close();
 			
 			// close the form
             Close();
