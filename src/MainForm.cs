@@ -97,8 +97,8 @@ namespace JabberClient
 		private void OnMainFormLoad(object sender, System.EventArgs e)
 		{
 			// Places the window at the bottom-right of the working area, above any taskbar.
-			this.Top = (int) System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Bottom - this.Height;
-			this.Left = (int) System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Right - this.Width;
+			this.Top = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Bottom - this.Height;
+			this.Left = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Right - this.Width;
 		}
         #endregion
 
@@ -340,7 +340,7 @@ namespace JabberClient
 						buddySearchString = buddySearchString.Substring(0, buddySearchString.Length-1);
 					}
 				}
-				else if (e.KeyValue >= 48 && e.KeyValue <= 90)
+				else if (e.KeyCode >= Keys.D0 && e.KeyCode <= Keys.Z)
 				{
 					buddySearchString += (char) e.KeyValue;
 				}
