@@ -132,8 +132,8 @@ namespace JabberClient
             // The result is ignored, so the buddy form opens even when validation failed. In that
             // case it gets the manager's previous values.
             SetConnInfo();
-            ModifyBuddiesForm modifyBuddiesFrom = new ModifyBuddiesForm(connManager);
-            modifyBuddiesFrom.Show();
+            ModifyBuddiesForm modifyBuddiesForm = new ModifyBuddiesForm(connManager);
+            modifyBuddiesForm.Show();
         }
 
         private void Exit(object sender, System.EventArgs e)
