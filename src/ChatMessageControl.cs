@@ -26,7 +26,7 @@ namespace JabberClient
 		/// Constructor takes the message, message type, and time stamp and draws the message into rasterizedData
 		/// </summary>
 		/// <param name="message">the message string</param>
-		/// <param name="msgtype">one of the ChatMessageTypes</param>
+		/// <param name="msgType">one of the ChatMessageTypes</param>
 		/// <param name="timestamp">the desired timestamp</param>
 		/// <param name="username">the username of the sender (only used if this is not a system message)</param>
 		public ChatMessageControl(String message, ChatMessageTypes msgType, DateTime timestamp, string username)
@@ -181,9 +181,9 @@ namespace JabberClient
 		/// <param name="tmpY"></param>
 		private float DrawMultiline(Graphics g, String message, Font font, SolidBrush brush, float tmpX, float tmpY)
 		{
-			Color tmpColor = Color.FromArgb((byte)Math.Max(0, brush.Color.R - System.Drawing.Color.DarkGray.R),
-				(byte)Math.Max(0, brush.Color.G - System.Drawing.Color.DarkGray.G), 
-				(byte)Math.Max(0, brush.Color.B - System.Drawing.Color.DarkGray.B));
+			Color tmpColor = Color.FromArgb(Math.Max(0, brush.Color.R - System.Drawing.Color.DarkGray.R),
+				Math.Max(0, brush.Color.G - System.Drawing.Color.DarkGray.G), 
+				Math.Max(0, brush.Color.B - System.Drawing.Color.DarkGray.B));
 			brush = new SolidBrush(tmpColor);
 
 			float xpos = tmpX;
