@@ -12,7 +12,7 @@ using Message = agsXMPP.protocol.client.Message;
 namespace JabberClient.Tests
 {
 	/// <summary>
-	/// Jobs 4, 5 and 6: the buddy list, finding a buddy, and chat.
+	/// The buddy list, finding a buddy, and chat.
 	/// </summary>
 	public class BuddyTests
 	{

@@ -6,7 +6,7 @@ using static JabberClient.Tests.Harness;
 namespace JabberClient.Tests
 {
 	/// <summary>
-	/// Job 2: the Configure dialog.
+	/// The Configure dialog.
 	/// </summary>
 	public class ConfigureTests
 	{

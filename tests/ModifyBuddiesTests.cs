@@ -9,7 +9,7 @@ using static JabberClient.Tests.Harness;
 namespace JabberClient.Tests
 {
 	/// <summary>
-	/// Jobs 7 and 8: modifying the buddy list and approving a buddy.
+	/// Modifying the buddy list and approving a buddy.
 	/// </summary>
 	public class ModifyBuddiesTests
 	{

@@ -7,7 +7,7 @@ using static JabberClient.Tests.Harness;
 namespace JabberClient.Tests
 {
 	/// <summary>
-	/// Jobs 1, 3, 9 and 10: start, log in, auto-away, tray and window.
+	/// Start, log in, auto-away, tray and window.
 	/// </summary>
 	public class StartAndLoginTests
 	{
