@@ -137,9 +137,7 @@ namespace JabberClient
 			}
 			catch (Exception ex)
 			{
-				loginMenu.Enabled = true;
-				loginMenu.Text = "Log In";
-				MessageBox.Show("Unable to connect to Jabber server:\n" + ex.ToString());
+				SocketError(this, ex);
 			}
 		}
 
